@@ -11,10 +11,10 @@ public class ConverterProgramTests
         return Path.Combine(Path.GetTempPath(), name);
     }
 
-    // a Math Editor row stack holding the given equations
-    public static string Stack(string equations)
+    // a Math Editor row stack, one EquationRow for each row of equations
+    public static string Stack(params string[] rows)
     {
-        return "<RowContainer><ChildRows><EquationRow><ChildEquations>" + equations + "</ChildEquations></EquationRow></ChildRows></RowContainer>";
+        return "<RowContainer><ChildRows><EquationRow><ChildEquations>" + string.Join("</ChildEquations></EquationRow><EquationRow><ChildEquations>", rows) + "</ChildEquations></EquationRow></ChildRows></RowContainer>";
     }
 
     public static string Text(string text)

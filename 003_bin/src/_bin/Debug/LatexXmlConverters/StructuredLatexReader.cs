@@ -25,7 +25,7 @@ namespace it.fendania.MateMitica.Converter
 
                 if(expression != null)
                 {
-                    XmlNodeList rows = expression.ChildNodes;
+                    XmlNodeList rows = expression.SelectNodes("."); // the expression is one row
 
                     for(int i = 0; i< rows.Count; i++) {
                         XmlNode mathChild = rows[i];

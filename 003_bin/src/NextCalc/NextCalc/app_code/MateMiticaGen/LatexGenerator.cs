@@ -93,6 +93,7 @@ namespace it.fendania.MateMitica.Converter
 
             if (nodeList.Count > 0)
             {
+                string rowSeparator = System.Environment.NewLine + @"\\" + System.Environment.NewLine;
 
                 foreach (XmlNode childEquation in nodeList)
                 {
@@ -101,14 +102,14 @@ namespace it.fendania.MateMitica.Converter
                     if(!UsePureLatex) latexBody+="$${";
                     latexBody += detect_math_element(childEquation);
                     if(!UsePureLatex) latexBody+="}$$";
-                    latexBody += System.Environment.NewLine + @"\\" + System.Environment.NewLine;
+                    latexBody += rowSeparator;
                 }
 
 
-                if (latexBody.Length >= 6)
+                if (latexBody.Length >= rowSeparator.Length)
                 {
                     //remove the last row separator
-                    latexBody = latexBody.Substring(0, latexBody.Length - 6);
+                    latexBody = latexBody.Substring(0, latexBody.Length - rowSeparator.Length);
                 }
 
             }

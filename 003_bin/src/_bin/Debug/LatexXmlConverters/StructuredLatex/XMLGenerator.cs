@@ -88,7 +88,7 @@ namespace it.fendania.MateMitica.Converter
             }
 
             // to remove latex multiformula (new line =>> character)
-            kernelString = kernelString.Replace("\r\n\\\\\r\n", "\r\n");
+            kernelString = kernelString.Replace(Environment.NewLine + "\\\\" + Environment.NewLine, Environment.NewLine);
 
             return kernelString;
         }

@@ -59,6 +59,7 @@ namespace it.fendania.MateMitica.Converter
         private FormatsManager formatsManager;
         private XmlNode textManagerNode;
         private XmlNode lastSystemNode = null;
+        private XmlNode newRow = null; // the row that a \newline began, for what follows it
         public GeneratorResult result;
 
         private bool firstSystemEquation = true;
@@ -137,6 +138,11 @@ namespace it.fendania.MateMitica.Converter
                 foreach (XmlNode childNode in lmlNode.ChildNodes)
                 {
                     ParseExpression(childNode, xmlNode);
+                    if (newRow != null)
+                    {
+                        xmlNode = newRow;
+                        newRow = null;
+                    }
                 }
             }
         }
@@ -264,7 +270,7 @@ namespace it.fendania.MateMitica.Converter
                 // LINE BREAK
                 else if (name == "newline")
                 {
-                    addNewLine();
+                    newRow = addNewLine();
                 }
                 else
                 {
