@@ -8,7 +8,7 @@ namespace Fendania.CommonUtils
         public static string AddBom(string s)
         {
             string BOM = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.UTF8.GetPreamble());
-            if (!s.StartsWith(BOM))
+            if (!s.StartsWith(BOM, StringComparison.Ordinal))
             {
                 s = BOM + s;
             }

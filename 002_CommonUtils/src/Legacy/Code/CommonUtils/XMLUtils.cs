@@ -441,7 +441,15 @@ namespace Fendania.CommonUtils
 
         public static string RemoveXMLInvalidChars(string Text)
         {
-            return Text;
+            var Result = new System.Text.StringBuilder();
+            for (int i = 0; i < Text.Length; i++)
+            {
+                if (XmlConvert.IsXmlChar(Text[i]))
+                    Result.Append(Text[i]);
+                else if (i + 1 < Text.Length && XmlConvert.IsXmlSurrogatePair(Text[i + 1], Text[i]))
+                    Result.Append(Text, i++, 2);
+            }
+            return Result.ToString();
         }
     }
 }
