@@ -64,6 +64,18 @@ public class ConverterRulesTests
     }
 
     [Fact]
+    public void OperatorsKeepEverythingAfterTheirLimits()
+    {
+        Assert.NotNull(ToXml("\\sum_{i=1}^{n} \\frac{1}{i}").SelectSingleNode("//SignBottomTop//DivRegular"));
+        Assert.Matches("sum from .*fraction; +1; +over; +i; +end of fraction; +end of sum", result.reading);
+
+        Assert.NotNull(ToXml("\\int_0^1 \\sqrt{x} dx").SelectSingleNode("//SignBottomTop//SquareRoot"));
+
+        XmlDocument limit = ToXml("\\lim_{n \\to \\infty} \\frac{1}{n} = 0");
+        Assert.NotNull(limit.SelectSingleNode("//DivRegular/following-sibling::TextEquation[Text='=0']"));
+    }
+
+    [Fact]
     public void SystemNeedsItsBrace()
     {
         XmlDocument doc = ToXml("\\left\\{\\begin{array}{l}x+y=1\\\\x-y=3\\end{array}\\right.");

@@ -231,7 +231,8 @@ namespace it.fendania.MateMitica.Converter
                     {
                         if(child != subentity && child != entity)
                         {
-                            son = child;
+                            son = son ?? n.CloneNode(false); // every child that is not a limit, in order
+                            son.AppendChild(child.CloneNode(true));
                         }
                         else
                         {

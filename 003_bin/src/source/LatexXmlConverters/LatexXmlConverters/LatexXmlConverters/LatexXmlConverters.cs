@@ -708,9 +708,9 @@ namespace it.fendania.MateMitica.Converter
             XmlNode inXmlNode = AddInnerStack(operationNode);
             ParseChildren(lmlNode.ChildNodes[0], inXmlNode);
 
-            if (lmlNode.ChildNodes[1] != null)
+            for (int i = 1; i < lmlNode.ChildNodes.Count; i++)
             {
-                ParseExpression(lmlNode.ChildNodes[1], xmlNode);
+                ParseExpression(lmlNode.ChildNodes[i], xmlNode);
             }
         }
 
@@ -775,6 +775,10 @@ namespace it.fendania.MateMitica.Converter
                                 upperNode = childNode.FirstChild;
                             else
                                 argumentNodes.Add(childNode);
+                        }
+                        else
+                        {
+                            argumentNodes.Add(childNode);
                         }
                     }
                     else
