@@ -44,6 +44,10 @@ public class CommonUtilsTests
         XMLUtils.updateOrAddChildNodeText(doc, root, "width", "1024");
 
         Assert.Equal("<settings><width>1024</width></settings>", doc.OuterXml);
+
+        XMLUtils.addCDataNode(doc, root, "note", "old");
+        XMLUtils.updateOrAddChildNodeText(doc, root, "note", "new");
+        Assert.Equal("new", XMLUtils.getChildNodeText(root, "note"));
     }
 
     [Fact]

@@ -98,6 +98,7 @@ namespace Fendania.CommonUtils
 			if (Node != null && childName != "")
 			{
 				XmlNodeList NodeList = getNodeList(Node, "./" + childName);
+				if (NodeList == null) return S;
 				foreach (XmlNode subnode in NodeList)
 				{
 					S = S + getNodeText(subnode, ElemTypes);
@@ -367,7 +368,7 @@ namespace Fendania.CommonUtils
 
 				foreach (XmlNode childNode in node.ChildNodes)
 				{
-					if (childNode.NodeType == XmlNodeType.Text)
+					if (childNode.NodeType == XmlNodeType.Text || childNode.NodeType == XmlNodeType.CDATA)
 					{
 						childNode.Value = text;
 						found = true;
