@@ -86,6 +86,9 @@ public class ConverterRulesTests
         GeneratorResult bare = new XMLGenerator().Generate("\\begin{array}{l}x\\\\y\\end{array}", "en");
         Assert.False(bare.ok);
         Assert.Contains("Equation without system", bare.exception.Message);
+
+        ToXml("\\left\\{\\begin{array}{l}x\\\\y\\end{array} z\\right.");
+        Assert.Matches("end of system; +z", result.reading);
     }
 
     [Fact]
@@ -101,6 +104,7 @@ public class ConverterRulesTests
         Assert.Equal("Bar", bar.SelectSingleNode("//Decorated/parameters/DecorationType").InnerText);
         Assert.Equal("Top", bar.SelectSingleNode("//Decorated/parameters/Position").InnerText);
         Assert.Contains("\\overline", BackToLatex(bar));
+        Assert.Contains("\\vec{\\frac{{1}}{{2}}{x}}", BackToLatex(ToXml("\\vec{\\frac{1}{2}x}")));
     }
 
     [Fact]
@@ -108,6 +112,7 @@ public class ConverterRulesTests
     {
         Assert.Equal("x^{2}+y^{2}", LatexUtilities.FixLatex("x^2 + y^2"));
         Assert.Equal("\\lim_{x}+\\sum_{i}+\\int_{x}", LatexUtilities.FixLatex("\\lim{x}+\\sum{i}+\\int{x}"));
+        Assert.Equal("\\alpha x+e^{\\beta}", LatexUtilities.FixLatex("\\alpha x + e^\\beta"));
 
         GeneratorResult notXml = new LatexGenerator().Generate("x^{2}", "en");
         Assert.False(notXml.ok);

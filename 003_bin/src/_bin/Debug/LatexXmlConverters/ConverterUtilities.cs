@@ -22,6 +22,7 @@ namespace it.fendania.MateMitica.Converter
             catch (IOException Ex)
             {
                 Console.WriteLine("Read File ERROR: " + Ex.ToString());
+                throw;
             }
             Console.WriteLine("Read File: " + FileName);
             return Results;
@@ -31,17 +32,19 @@ namespace it.fendania.MateMitica.Converter
         {
             try
             {
-                FileStream streamTextFile = File.Open(FileName, FileMode.Create, FileAccess.Write);
-                StreamWriter writerTxtFile = new StreamWriter(streamTextFile);
-                writerTxtFile.Write(text);
-                writerTxtFile.Flush();
-                writerTxtFile.Close();
-                writerTxtFile.Dispose();
+                using (FileStream streamTextFile = File.Open(FileName, FileMode.Create, FileAccess.Write))
+                using (StreamWriter writerTxtFile = new StreamWriter(streamTextFile))
+                {
+                    writerTxtFile.Write(text);
+                    writerTxtFile.Flush();
+                    writerTxtFile.Close();
+                    writerTxtFile.Dispose();
+                }
             }
             catch (IOException Ex)
             {
                 Console.WriteLine("Write File ERROR: " + Ex.ToString());
-                return;
+                throw;
             }
             Console.WriteLine("Write File:" + FileName);
         }

@@ -167,6 +167,8 @@ namespace it.fendania.MateMitica.Converter
                         else if (key == "ENDSYSTEM")
                         {
                             CloseEntity();
+                            if (lastSystemNode != null)
+                                currentNode = lastSystemNode.ParentNode; // what follows the system comes after it
                             lastSystemNode = null;
                         }
                         else if (key == "systembegin" || key == "systemend")

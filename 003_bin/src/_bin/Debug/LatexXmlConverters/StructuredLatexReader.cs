@@ -40,7 +40,7 @@ namespace it.fendania.MateMitica.Converter
                 }
             }
 
-            if(result.EndsWith(", "))
+            if(result.EndsWith("; "))
             {
                 result = result.Substring(0, result.Length - 2) + ".";
             }

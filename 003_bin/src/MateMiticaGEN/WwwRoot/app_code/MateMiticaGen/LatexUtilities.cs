@@ -564,7 +564,7 @@ namespace it.fendania.MateMitica.Converter
 
         public static string FixLatex(string latex)
         {
-            latex = latex.Replace(" ", "");
+            latex = Regex.Replace(latex, @"(?<!\\[a-zA-Z]+ *) | (?![a-zA-Z])", ""); // one space stays between a command and a letter
 
             //operators always get a subscript marker
             latex = Regex.Replace(latex, @"(\\lim)([^_])", @"$1_$2");
@@ -573,8 +573,8 @@ namespace it.fendania.MateMitica.Converter
 
             
             //force implied parenthesis
-            latex = Regex.Replace(latex, @"\^([^\{])", @"^{$1}");
-            latex = Regex.Replace(latex, @"_([^\{])", @"_{$1}");
+            latex = Regex.Replace(latex, @"\^(\\[a-zA-Z]+|[^\{])", @"^{$1}");
+            latex = Regex.Replace(latex, @"_(\\[a-zA-Z]+|[^\{])", @"_{$1}");
             return latex;
         }
 

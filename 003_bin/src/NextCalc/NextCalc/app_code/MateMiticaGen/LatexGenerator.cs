@@ -347,25 +347,25 @@ namespace it.fendania.MateMitica.Converter
                     {
                         Console.WriteLine("----- overline");
                         childLatex += @"\overline";
-                        childLatex += detect_math_element(grandChildren[0]);
+                        childLatex += "{" + detect_math_element(grandChildren[0]) + "}";
                     }
                     else if (type == "RightArrow" && position == "Top")
                     {
                         Console.WriteLine("----- vec");
                         childLatex += @"\vec";
-                        childLatex += detect_math_element(grandChildren[0]);
+                        childLatex += "{" + detect_math_element(grandChildren[0]) + "}";
                     }
                     else if (type == "Parenthesis" && position == "Top")
                     {
                         Console.WriteLine("----- overarc");
                         childLatex += @"\overarc";
-                        childLatex += detect_math_element(grandChildren[0]);
+                        childLatex += "{" + detect_math_element(grandChildren[0]) + "}";
                     }
                     else if (type == "Hat" && position == "Top")
                     {
                         Console.WriteLine("----- widehat");
                         childLatex += @"\widehat";
-                        childLatex += detect_math_element(grandChildren[0]);
+                        childLatex += "{" + detect_math_element(grandChildren[0]) + "}";
 
                     }
                     childLatex += "}";
