@@ -37,8 +37,6 @@ namespace it.fendania.MateMitica.Converter
                 {
                     writerTxtFile.Write(text);
                     writerTxtFile.Flush();
-                    writerTxtFile.Close();
-                    writerTxtFile.Dispose();
                 }
             }
             catch (IOException Ex)
