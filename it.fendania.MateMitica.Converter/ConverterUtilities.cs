@@ -56,9 +56,9 @@ namespace it.fendania.MateMitica.Converter
             {
                 using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Create))
                 {
-                    ZipArchiveEntry readMeEntry = archive.CreateEntry(xmlFileName);
+                    ZipArchiveEntry xmlEntry = archive.CreateEntry(xmlFileName);
 
-                    using (Stream writer = readMeEntry.Open())
+                    using (Stream writer = xmlEntry.Open())
                     {
                         using (StreamWriter textWriter = new StreamWriter(writer))
                         {

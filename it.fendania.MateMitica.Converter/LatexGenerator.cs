@@ -304,9 +304,9 @@ namespace it.fendania.MateMitica.Converter
 
                     childLatex += AddBracket("\\left", leftBracketType);
 
-                    var row1AsArray = leftBracketType == "LeftCurly" & rightBracketType =="RightNull";
+                    var rowsToArray = leftBracketType == "LeftCurly" & rightBracketType =="RightNull";
 
-                    childLatex += goRecursive(child, false, row1AsArray);
+                    childLatex += goRecursive(child, false, rowsToArray);
 
                     childLatex += AddBracket("\\right", rightBracketType);
                     

@@ -346,17 +346,17 @@ namespace it.fendania.MateMitica.Converter
 
             xmlDoc.AppendChild(xmldecl);
 
-            XmlNode XMLroot1 = xmlDoc.CreateElement("EquationRoot");
+            XmlNode equationRoot = xmlDoc.CreateElement("EquationRoot");
 
-            XmlAttribute typeAttribute = xmlDoc.CreateAttribute("fileVersion");
-            typeAttribute.Value = "1.4";
-            XMLroot1.Attributes.Append(typeAttribute);
+            XmlAttribute versionAttribute = xmlDoc.CreateAttribute("fileVersion");
+            versionAttribute.Value = "1.4";
+            equationRoot.Attributes.Append(versionAttribute);
 
-            typeAttribute = xmlDoc.CreateAttribute("appVersion");
-            typeAttribute.Value = "1.0.6690.21915";
-            XMLroot1.Attributes.Append(typeAttribute);
+            versionAttribute = xmlDoc.CreateAttribute("appVersion");
+            versionAttribute.Value = "1.0.6690.21915";
+            equationRoot.Attributes.Append(versionAttribute);
 
-            xmlDoc.AppendChild(XMLroot1);
+            xmlDoc.AppendChild(equationRoot);
 
             // Ex: <TextManager>
             //      <Formats>
@@ -684,8 +684,8 @@ namespace it.fendania.MateMitica.Converter
 
             xmlNode.AppendChild(operationNode);
 
-            XmlNode index0Node = AddInnerStack(operationNode);
-            ParseChildren(lmlNode.ChildNodes.Item(0), index0Node);
+            XmlNode inXml0Node = AddInnerStack(operationNode);
+            ParseChildren(lmlNode.ChildNodes.Item(0), inXml0Node);
             
             XmlNode inXml1Node = AddInnerStack(operationNode);
             ParseChildren(lmlNode.ChildNodes.Item(1), inXml1Node);
@@ -701,8 +701,8 @@ namespace it.fendania.MateMitica.Converter
 
             xmlNode.AppendChild(operationNode);
 
-            XmlNode na = AddInnerStack(operationNode);
-            AddTextEquation(na, operatorName);
+            XmlNode nameNode = AddInnerStack(operationNode);
+            AddTextEquation(nameNode, operatorName);
 
 
             XmlNode inXmlNode = AddInnerStack(operationNode);
@@ -731,8 +731,8 @@ namespace it.fendania.MateMitica.Converter
 
             if (argumentNodes.Count > 0)
             {
-                XmlNode probNode = AddInnerStack(signNode);
-                ParseExpressionsList(argumentNodes, probNode);
+                XmlNode argumentsNode = AddInnerStack(signNode);
+                ParseExpressionsList(argumentNodes, argumentsNode);
             }
 
             if (lower != null)

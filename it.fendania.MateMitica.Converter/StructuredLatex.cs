@@ -27,10 +27,10 @@ namespace it.fendania.MateMitica.Converter
             stack = new Stack<NodeData>();
 
             // prepare the xml structure of the object
-            XmlNode nl = InitLmlDoc(lml, latex);
+            XmlNode root = InitLmlDoc(lml, latex);
 
             // parse the body of the text
-            XmlNode expressionNode = nl.SelectSingleNode("./expression");
+            XmlNode expressionNode = root.SelectSingleNode("./expression");
 
             if (Parse(lml, expressionNode, text))
             {
@@ -49,7 +49,7 @@ namespace it.fendania.MateMitica.Converter
                 }
 
 
-                return nl;
+                return root;
             }
 
             return null;

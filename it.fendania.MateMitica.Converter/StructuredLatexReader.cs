@@ -198,7 +198,7 @@ namespace it.fendania.MateMitica.Converter
                     }
 
                     XmlNode subentity = n.SelectSingleNode("./entity[@name='_']");
-                    XmlNode entity = n.SelectSingleNode("./entity[@name='^']");
+                    XmlNode superentity = n.SelectSingleNode("./entity[@name='^']");
                     XmlNode son = null;
 
                     string start = mrt.GetStringFor("%STARTENTITY_" + t.ToUpper() + "%");
@@ -214,9 +214,9 @@ namespace it.fendania.MateMitica.Converter
                         start = start.Replace("$0", "");
                     }
 
-                    if(entity != null)
+                    if(superentity != null)
                     {
-                        string superscript = _read(entity);
+                        string superscript = _read(superentity);
                         start = start.Replace("$1",
                             mrt.GetStringFor("%ENTITY_^%") + superscript);
                     }
@@ -229,7 +229,7 @@ namespace it.fendania.MateMitica.Converter
 
                     foreach(XmlNode child in n.ChildNodes)
                     {
-                        if(child != subentity && child != entity)
+                        if(child != subentity && child != superentity)
                         {
                             son = son ?? n.CloneNode(false); // every child that is not a limit, in order
                             son.AppendChild(child.CloneNode(true));
