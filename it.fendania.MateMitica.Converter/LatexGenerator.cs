@@ -223,7 +223,7 @@ namespace it.fendania.MateMitica.Converter
                 }
                 else if (child.Name == "SignBottomTop")
                 {
-                    string signType = (child.SelectNodes("./parameters/SignCompositeSymbol"))[0].InnerText;
+                    string signType = child.SelectNodes("./parameters/SignCompositeSymbol")[0].InnerText;
                     string signLatex = GetOperatorLatex(signType);
                     if (signLatex != "")
                     {

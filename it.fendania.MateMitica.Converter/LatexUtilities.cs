@@ -154,8 +154,7 @@ namespace it.fendania.MateMitica.Converter
         {
             //convert \sqrt followed by square bracket entities back into \sqrt[...]
             string str1 = RecoverKeyword(str, @"\sqrt "+@"\LSBO" + entityStopper, @"\RSBC" + entityStopper, @"\sqrt[", "]");
-            string str2 = RecoverKeyword(str1, @"\sqrt" + @"\LSBO" + entityStopper, @"\RSBC" + entityStopper, @"\sqrt[", "]");
-            return str2;
+            return RecoverKeyword(str1, @"\sqrt" + @"\LSBO" + entityStopper, @"\RSBC" + entityStopper, @"\sqrt[", "]");
         }
 
         /// <summary>
@@ -553,8 +552,7 @@ namespace it.fendania.MateMitica.Converter
                 StreamReader SR = new StreamReader(MemStream);
 
                 // extract the text from the StreamReader.
-                String FormattedXML = SR.ReadToEnd();
-                res = FormattedXML;
+                res = SR.ReadToEnd();
 
                 MemStream.Close();
                 xtw.Close();

@@ -78,7 +78,7 @@ namespace it.fendania.MateMitica.Converter
             if (validExpression)
             {
                 result.intermediate = node.OuterXml;
-                XmlNode reading = node.SelectSingleNode(("reading"));
+                XmlNode reading = node.SelectSingleNode("reading");
                 result.reading = reading != null ? reading.InnerText : null;
             }
 
@@ -102,13 +102,10 @@ namespace it.fendania.MateMitica.Converter
 
                     formatsManager.addFormatsToNode(xmlDoc, textManagerNode);
 
-                    string builtXml = xmlDoc.OuterXml;
-
                     result.ok = true;
-                    result.result = builtXml;
+                    result.result = xmlDoc.OuterXml;
 
-                    builtXml = xmlRootNode.InnerXml;
-                    result.partialResult = builtXml;
+                    result.partialResult = xmlRootNode.InnerXml;
 
                     result.lastMethodName = "";
                     result.exception = null;

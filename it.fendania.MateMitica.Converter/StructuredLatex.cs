@@ -9,7 +9,7 @@ namespace it.fendania.MateMitica.Converter
     public class StructuredLatex
     {
         string[] separatingChars = { " ", @"\" ,"{","}","\n","\r","^","_"};
-        private System.Collections.Generic.Stack<NodeData> stack;
+        private Stack<NodeData> stack;
         private XmlNode currentNode;
         private int p;
         
@@ -368,8 +368,7 @@ namespace it.fendania.MateMitica.Converter
                 currentNode.AppendChild(node);
             }
 
-            XmlNode newCurrentLevel = (addLevel ? node : currentNode);
-            currentNode = newCurrentLevel;
+            currentNode = addLevel ? node : currentNode;
         }
 
         private void addAttribute(XmlDocument lml, XmlNode node, string name, string value)

@@ -20,10 +20,8 @@ namespace it.fendania.MateMitica.Converter
             { 
                 latexDocumentKernel = this.GetLatexKernel(latex);
 
-                string tempText = latexDocumentKernel;
-
                 Parser parser = new Parser();
-                GeneratorResult parsed = parser.Parse(tempText, langCode);
+                GeneratorResult parsed = parser.Parse(latexDocumentKernel, langCode);
 
                 if (parsed.ok)
                 {
