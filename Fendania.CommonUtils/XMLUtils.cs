@@ -258,7 +258,7 @@ namespace Fendania.CommonUtils
 				if (node.HasChildNodes)
 				{
 					XmlNodeList childElems = node.ChildNodes;
-					for (int i = childElems.Count - 1; i >= 0; i += -1)
+					for (int i = childElems.Count - 1; i >= 0; i--)
 					{
 						if (childElems[i].NodeType == XmlNodeType.Text ||
 							childElems[i].NodeType == XmlNodeType.CDATA)
@@ -279,8 +279,7 @@ namespace Fendania.CommonUtils
 			if (path.StartsWith("/") && !path.EndsWith("/"))
             {
 				result = 0;
-				var loopTo = path.Length - 1;
-				for (int i = 0; i <= loopTo; i++)
+				for (int i = 0; i < path.Length; i++)
 				{
 					if (path[i] == '/')
 					{
