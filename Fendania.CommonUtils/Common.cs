@@ -7,7 +7,7 @@ namespace Fendania.CommonUtils
 	{
         public static string AddBom(string s)
         {
-            string BOM = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.UTF8.GetPreamble());
+            string BOM = Encoding.UTF8.GetString(Encoding.UTF8.GetPreamble());
             if (!s.StartsWith(BOM, StringComparison.Ordinal))
             {
                 s = BOM + s;
@@ -17,7 +17,7 @@ namespace Fendania.CommonUtils
 
         public static string RemoveBom(string s)
         {
-            string BOM = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.UTF8.GetPreamble());
+            string BOM = Encoding.UTF8.GetString(Encoding.UTF8.GetPreamble());
             if (s.Length > 0 && s[0] == BOM[0])
             {
                 s = s.Remove(0, BOM.Length);

@@ -74,12 +74,12 @@ namespace it.fendania.MateMitica.Converter
             // Load the XmlDocument with the XML.
             MemoryStream memStm = new MemoryStream();
 
-            XmlTextWriter textWriter = new XmlTextWriter(memStm, UnicodeEncoding.Unicode);
+            XmlTextWriter textWriter = new XmlTextWriter(memStm, Encoding.Unicode);
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
 
             // Write the XML into a formatting XmlTextWriter
-            textWriter.Formatting = System.Xml.Formatting.Indented;
+            textWriter.Formatting = Formatting.Indented;
             doc.WriteContentTo(textWriter);
             textWriter.Flush();
 

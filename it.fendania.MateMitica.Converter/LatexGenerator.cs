@@ -93,7 +93,7 @@ namespace it.fendania.MateMitica.Converter
 
             if (nodeList.Count > 0)
             {
-                string rowSeparator = System.Environment.NewLine + @"\\" + System.Environment.NewLine;
+                string rowSeparator = Environment.NewLine + @"\\" + Environment.NewLine;
 
                 foreach (XmlNode childEquation in nodeList)
                 {

@@ -17,7 +17,7 @@ namespace it.fendania.MateMitica.Converter
 
         private void LoadDictionary(string langCode)
         {
-            string path = System.IO.Path.GetFullPath("./dict/math_" + langCode + ".dic");
+            string path = Path.GetFullPath("./dict/math_" + langCode + ".dic");
             if (File.Exists(path))
             {
                 string strContents = File.ReadAllText(path);
